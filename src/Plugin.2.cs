@@ -728,10 +728,11 @@ namespace FulingHeckler
                     .Concat(entries.Keys.Except(ordered).ToList())
                     .Select(d => new KeyValuePair<ConfigDefinition, ConfigEntryBase>(d, entries[d]))
                     .ToList();
-                // Rebuilt by Clear and then re-adding entries, so the file's sections follow the
-                // same order as the menu.
+                // Rebuilt by Clear and then re-adding entries, and saved, so the file's sections
+                // follow the same order as the menu.
                 entries.Clear();
                 foreach (var kv in sorted) entries.Add(kv.Key, kv.Value);
+                Instance.Config.Save();
             }
             catch (Exception e)
             {
@@ -1037,7 +1038,7 @@ namespace FulingHeckler
             Decision d = QuipPicker.Decide(Quips, ev, count, settings,
                 now - _lastCommentTime, IsCategoryEnabled(ev.Category), _rng);
 
-            DebugLog($"Death: hitType={info.HitType} killer={info.KillerPrefab ?? "-"} -> {ev.Key} ({ev.Category}), count={count}, {d.Reason}");
+            DebugLog($"Death: hitType={info.HitType} killer={info.KillerPrefab ?? "-"} -> {ev.Key} ({ev.Category}, chain {string.Join(" > ", ev.Chain)}), count={count}, {d.Reason}");
 
             // No line means no comment. Neither the cooldown nor the message is touched.
             if (d.Line == null) return;

@@ -74,6 +74,8 @@ namespace Host
             // The end: the loader's objects go, so each plugin's OnDestroy runs, then the game closes.
             foreach (var info in Chainloader.PluginInfos.Values) UnityEngine.Object.Destroy(info.Instance.gameObject);
             Engine.RunFrame();
+            // What a plugin leaves patched after unloading stays in the game, so the loader says.
+            System.Console.WriteLine($"[host] plugins unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0)}");
             if (ZNet.instance != null) UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
             return 0;
         }
