@@ -61,14 +61,14 @@ namespace Host
             var clock = Stopwatch.StartNew();
             while (true)
             {
+                Engine.RunFrame();
+                double ahead = Time.time / speed - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
                 if (Time.time >= _waitUntil)
                 {
                     if (lines.TryTake(out var line)) Run(line.Trim());
                     else if (lines.IsCompleted) break;
                 }
-                Engine.RunFrame();
-                double ahead = Time.time / speed - clock.Elapsed.TotalSeconds;
-                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
 
             // The end: the loader's objects go, so each plugin's OnDestroy runs, then the game closes.

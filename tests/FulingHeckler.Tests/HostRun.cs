@@ -28,7 +28,7 @@ namespace FulingHeckler.Tests
         public string Config => Path.Combine(Dir, "BepInEx", "config");
         public string Output { get { lock (_output) return _output.ToString(); } }
 
-        public HostRun(string args = "", float speed = 50, string dir = null)
+        public HostRun(string args = "", float speed = 50, string dir = null, string name = null)
         {
             _ownDir = dir == null;
             Dir = dir ?? NewDir();
@@ -37,7 +37,8 @@ namespace FulingHeckler.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
             foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--dir", Dir, "--speed", speed.ToString(System.Globalization.CultureInfo.InvariantCulture) }
-                .Concat(args.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+                .Concat(args.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Concat(name != null ? new[] { "--name", name } : new string[0]))
                 start.ArgumentList.Add(a);
             _process = Process.Start(start);
             _process.OutputDataReceived += (_, e) => Take(e.Data);

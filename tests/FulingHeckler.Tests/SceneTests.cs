@@ -1,0 +1,122 @@
+using System.Text.RegularExpressions;
+using Xunit;
+using static FulingHeckler.Tests.HeckleTests;
+
+namespace FulingHeckler.Tests
+{
+    /// <summary>The scenes, each run to its endings from the host.</summary>
+    public class SceneTests
+    {
+        [Fact]
+        public void LurkerBoltsWhenLookedAtAndLeavesBoredWhenNot()
+        {
+            using var host = new HostRun(speed: 10);
+            host.Send("set 6 - Scenes/Lurker Distance (Max) 22", "set 6 - Scenes/Lurker Patience 10", "heckler lurker");
+            host.WaitFor("Lurker: started");
+            var (x, z) = host.Where();
+            host.Send($"face {HostRun.Facing(x, z)}", "wait 5");
+            host.WaitFor("Lurker: spotted! He bolts.");
+            host.Send("face 0", "wait 5", "menu 6 - Scenes/Test Lurker", "wait 15");
+            host.WaitFor("Lurker: never spotted. He got bored and left.");
+        }
+
+        [Fact]
+        public void RedLightCreepsFreezesWhenWatchedAndBoos()
+        {
+            using var host = new HostRun(speed: 10);
+            host.Send("heckler redlight");
+            host.WaitFor("RedLight: started");
+            var start = host.Where();
+            host.Send("wait 1");
+            var crept = host.Where();
+            // He comes from behind, so turning round watches him.
+            host.Send("face 180", "wait 1");
+            var frozen = host.Where();
+            host.Send("wait 2");
+            Assert.NotEqual(start, crept);
+            Assert.Equal(frozen, host.Where());
+            host.Send("face 0", "wait 20");
+            host.WaitFor(@"\[bubble\] Rocko: (BOO!|BOO! Hehehe!|Gotcha!)$");
+            host.WaitFor("Red Light Green Light: BOO!");
+        }
+
+        [Fact]
+        public void CopycatCopiesAndLeavesWhenPointedAtCrowdedOrTimedOut()
+        {
+            using var host = new HostRun(speed: 10);
+            host.Send(DebugOn, "set 6 - Scenes/Copycat Time Limit 10", "heckler copycat", "wait 1", "emote wave", "wait 1");
+            host.WaitFor(@"Copycat copies 'wave' \(wave\)\.");
+            host.Send("emote point", "wait 2");
+            host.WaitFor(@"Copycat: leaving \(rude\)\.");
+            host.Send("wait 10", "menu 6 - Scenes/Test Copycat", "wait 1");
+            host.WaitFor("Copycat: started");
+            var (x, z) = host.Where();
+            host.Send($"goto {x} {z}", "wait 2");
+            host.WaitFor(@"Copycat: leaving \(too close\)\.");
+            host.Send("wait 10", "goto 0 0", "heckler copycat", "wait 15");
+            host.WaitFor(@"Copycat: leaving \(time\)\.");
+            host.WaitFor("Fuling performs wave.");
+        }
+
+        [Fact]
+        public void TombstoneDancerDancesOnTheGraveUntilCaught()
+        {
+            var output = HostRun.Run(string.Join("\n", DebugOn, TextOnly, "set 6 - Scenes/Tombstone Dancer Chance 1",
+                "goto 100 0", "die Fall", "wait 6", "goto 70 0", "wait 8", "goto 96 0", "wait 5"));
+
+            Assert.Contains("Scene: Tombstone Dancer.", output);
+            Assert.True(Regex.Matches(output, "Fuling performs (Dance|Dance 2|Dance 3|Headbang|Lisa Dance)\\.").Count >= 2, output);
+            Assert.Contains("Tombstone Dancer: caught dancing. He bolts.", output);
+        }
+
+        [Fact]
+        public void CampfireSquatterSitsByAFireAtNightUntilCaught()
+        {
+            var output = HostRun.Run(string.Join("\n", DebugOn, "set 6 - Scenes/Campfire Squatter Chance 1", "fire 40 0",
+                "night on", "wait 8", "goto 32 0", "wait 5", "goto 0 0", "chair 42 1", "menu 6 - Scenes/Test Campfire", "wait 3"));
+
+            Assert.Contains("Scene: Campfire Squatter.", output);
+            Assert.Contains("Fuling performs Sitting idle.", output);
+            Assert.Contains("Campfire Squatter: caught. He bolts.", output);
+            Assert.Contains("Scene: Campfire Squatter, on a seat (Player_Sit_Chair).", output);
+            Assert.Contains("Fuling performs Player_Sit_Chair.", output);
+        }
+
+        [Fact]
+        public void CoinThiefDropsTheCoinsAlongHisPathAndKeepsHisFee()
+        {
+            var output = HostRun.Run(string.Join("\n", "menu 7 - Thief & Gifter/Test Thief", "coins 100",
+                "set 7 - Thief & Gifter/Coin Thief Fee 5", "heckler thief", "wait 40", "inventory"));
+
+            Assert.Contains("Coin Thief: you're not carrying any coins.", output);
+            Assert.Contains("Coin Thief: grabbing 10 coins (fee 5).", output);
+            Assert.Equal(10, Regex.Matches(output, @"\[drop\] Coins x1 at").Count);
+            Assert.Contains("Coin Thief: dropped 10 coin(s) along his path, kept 5.", output);
+            Assert.Contains("[inventory] Coins x85 ", output);
+        }
+
+        [Fact]
+        public void GifterFillsYourPocketsDropsThemWhenCaughtAndNeedsRoom()
+        {
+            var output = HostRun.Run(string.Join("\n", "menu 7 - Thief & Gifter/Test Gifter", "wait 40",
+                "menu 7 - Thief & Gifter/Test Gifter", "face 180", "wait 10",
+                "set 7 - Thief & Gifter/Gifter Free Slots Needed 20", "coins 20000", "menu 7 - Thief & Gifter/Test Gifter"));
+
+            Assert.Matches(@"\[inventory\] added Pukeberries x[12]", output);
+            Assert.Contains("[hud TopLeft] Something was slipped into your pockets.", output);
+            Assert.Matches(@"Gifter: caught! He dropped [1-9] gift\(s\) on the ground", output);
+            Assert.Matches(@"\[drop\] Pukeberries x[12] at", output);
+            Assert.Contains("Gifter: you need at least 20 empty inventory slots (you have 10).", output);
+        }
+
+        [Fact]
+        public void RandomScenesStartOnTheirOwnAndWaitWhenStagingIsBlocked()
+        {
+            var dir = HostRun.NewDir("[6 - Scenes]\nMinutes Between (Min) = 1\nMinutes Between (Max) = 1\n[9 - Tools]\nDebug Logging = true\n[1 - General]\nDelivery = TextOnly\n");
+            var output = HostRun.Run("wait 70\ndie EnemyHit Troll\nwait 100", dir: dir);
+
+            Assert.Matches(@"Scene: (Lurker|RedLight|Copycat)\.", output);
+            Assert.Contains("Random scene postponed: enemies nearby.", output);
+        }
+    }
+}
