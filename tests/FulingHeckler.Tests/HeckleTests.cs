@@ -15,7 +15,7 @@ namespace FulingHeckler.Tests
         public void LoadWritesItsFilesRegistersAndUnloadsCleanly()
         {
             using var host = new HostRun();
-            host.Send("heckler status");
+            host.Send("heckler status", "heckler nonsense", "set 3 - Look/Fuling Name Bob");
             var output = host.Finish();
 
             Assert.Contains("Fuling Heckler 1.0.0 loaded.", output);
@@ -25,7 +25,15 @@ namespace FulingHeckler.Tests
             var sections = Regex.Matches(File.ReadAllText(Path.Combine(host.Config, "author.valheim.fulingheckler.cfg")), @"^\[(.*)\]", RegexOptions.Multiline)
                 .Select(m => m.Groups[1].Value).ToList();
             Assert.Equal(new[] { "1 - General", "2 - Deaths", "3 - Look", "4 - Hat Fitting", "5 - Visits", "6 - Scenes", "7 - Thief & Gifter", "8 - Smoke & Sounds", "9 - Tools" }, sections);
+            var general = Regex.Matches(File.ReadAllText(Path.Combine(host.Config, "author.valheim.fulingheckler.cfg")), @"^(\w[^=\n]*) = ", RegexOptions.Multiline)
+                .Select(m => m.Groups[1].Value).Take(10);
+            Assert.Equal(new[] { "Enabled", "Delivery", "Text Position", "Chance To Comment", "Cooldown Seconds", "Share Goblin On My Server",
+                "Always Comment On First Time", "Delay After Respawn", "Bubble Seconds", "Milestones" }, general);
+            Assert.Contains("[console] heckler summon [emote] | heckler torch |", output);
             Assert.Contains("[host] plugins unloaded; methods still patched: 0", output);
+            Assert.DoesNotContain("Error", output);
+            // The next start reads the changed value back.
+            Assert.Contains("[bubble] Bob: ", HostRun.Run("heckler summon\nwait 3", dir: host.Dir));
         }
 
         [Fact]

@@ -85,6 +85,17 @@ namespace FulingHeckler.Tests
         }
 
         [Fact]
+        public void AloneTheLocalSyncedSettingsAreInForce()
+        {
+            var dir = HostRun.NewDir("[6 - Scenes]\nMinutes Between (Min) = 1\nMinutes Between (Max) = 1\nLurker = false\nRed Light Green Light = false\n"
+                + "Copycat = false\n[7 - Thief & Gifter]\nGifter = true\n");
+            var output = HostRun.Run("wait 65", dir: dir);
+
+            Assert.Contains("Scene: Gifter.", output);
+            Assert.DoesNotContain("Server settings", output);
+        }
+
+        [Fact]
         public void ClientsFollowTheServersSyncedSettingsAndKeepTheirOwnFile()
         {
             int port = HostRun.FreePort();

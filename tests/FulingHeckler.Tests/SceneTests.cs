@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 using static FulingHeckler.Tests.HeckleTests;
@@ -110,13 +112,53 @@ namespace FulingHeckler.Tests
         }
 
         [Fact]
-        public void RandomScenesStartOnTheirOwnAndWaitWhenStagingIsBlocked()
+        public void RandomScenesStartOnTheirOwnAndWaitWhileStagingIsBlocked()
         {
-            var dir = HostRun.NewDir("[6 - Scenes]\nMinutes Between (Min) = 1\nMinutes Between (Max) = 1\n[9 - Tools]\nDebug Logging = true\n[1 - General]\nDelivery = TextOnly\n");
-            var output = HostRun.Run("wait 70\ndie EnemyHit Troll\nwait 100", dir: dir);
+            var dir = HostRun.NewDir("[6 - Scenes]\nMinutes Between (Min) = 1\nMinutes Between (Max) = 1\nRed Light Green Light = false\nCopycat = false\n"
+                + "Lurker Patience = 10\n[9 - Tools]\nDebug Logging = true\n[1 - General]\nDelivery = TextOnly\n");
+            var output = HostRun.Run("wait 65\nwait 53\nheckler summon\nwait 30\ndie Fall\nwait 30\ndie EnemyHit Troll\nwait 35", dir: dir);
 
-            Assert.Matches(@"Scene: (Lurker|RedLight|Copycat)\.", output);
-            Assert.Contains("Random scene postponed: enemies nearby.", output);
+            Assert.Contains("Scene: Lurker.", output);
+            var reasons = Regex.Matches(output, @"Random scene postponed: (.*)\.").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(new[] { "a Fuling is already out", "dead or teleporting", "dead or teleporting", "enemies nearby" }, reasons);
+        }
+
+        [Fact]
+        public void OnlyAFreeSeatNearTheFireIsTaken()
+        {
+            var output = HostRun.Run(string.Join("\n", DebugOn, "fire 0 20", "chair 0 26.5", "menu 6 - Scenes/Test Campfire", "wait 2",
+                "chair 2 20", "menu 6 - Scenes/Test Campfire", "wait 2"));
+
+            int near = output.IndexOf("> chair 2 20");
+            Assert.True(output.IndexOf("Scene: Campfire Squatter.") is int ground && ground > 0 && ground < near, output);
+            Assert.True(output.IndexOf("Scene: Campfire Squatter, on a seat (Player_Sit_Chair).") > near, output);
+        }
+
+        [Fact]
+        public void TheThiefsFeeComesOnlyFromCoinsBeyondTheOnesHeDrops()
+        {
+            var output = HostRun.Run("coins 12\nset 7 - Thief & Gifter/Coin Thief Fee 5\nheckler thief\nwait 40\ninventory");
+
+            Assert.Contains("Coin Thief: grabbing 10 coins (fee 2).", output);
+            Assert.Contains("Coin Thief: dropped 10 coin(s) along his path, kept 2.", output);
+            Assert.Contains("[inventory] empty", output);
+        }
+
+        [Fact]
+        public void GiftsNeedRoomAndATableAndComeInTheRolledNumber()
+        {
+            using var host = new HostRun();
+            host.Send("set 7 - Thief & Gifter/Gifter Gifts Min 2", "set 7 - Thief & Gifter/Gifter Gifts Max 2",
+                "menu 7 - Thief & Gifter/Test Gifter", "wait 40");
+            host.WaitFor(@"Gifter: slipped you \d gift");
+            File.WriteAllText(Path.Combine(host.Config, "FulingHeckler.loot.txt"), "# nothing to give\n");
+            host.Send("menu 7 - Thief & Gifter/Reload Loot Table", "menu 7 - Thief & Gifter/Test Gifter");
+            host.WaitFor("Gifter: the loot table is empty.");
+            host.Send("coins 2990", "menu 7 - Thief & Gifter/Test Gifter");
+            host.WaitFor("Gifter: you're too close to your carry limit.");
+            var output = host.Finish();
+
+            Assert.Contains("Gifter: slipped you 2 gift(s). Best: Junk.", output);
         }
     }
 }
