@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss }
+    public enum Faction { Players, ForestMonsters }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -34,7 +34,6 @@ public class Humanoid : Character
 {
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 

@@ -9,7 +9,7 @@ using UnityEngine;
 
 public class Talker
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Whisper, Normal, Shout }
 }
 
 public class Chat : MonoBehaviour
@@ -64,14 +64,10 @@ public class Terminal : MonoBehaviour
     /// <summary>Making a command is what registers it, under its lowercased name.</summary>
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }

@@ -8,7 +8,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Helmet, Chest, Legs, Torch }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, Helmet, Chest, Legs, Torch }
 
         public class SharedData
         {

@@ -38,7 +38,7 @@ public class ZSFX : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None, Fire, Chair }
 
     public ComfortGroup m_comfortGroup;
 }

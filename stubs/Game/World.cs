@@ -263,7 +263,7 @@ public static class World
         humanoid.m_defaultItems = new[] { Item("GoblinTorch") };
         humanoid.m_randomWeapon = new[] { Item("GoblinClub"), Item("GoblinSpear"), Item("GoblinSword") };
         humanoid.m_randomArmor = new[] { Item("GoblinLegband") };
-        humanoid.m_randomSets = new[] { new Humanoid.ItemSet { m_name = "chief", m_items = new[] { Item("GoblinHelmet"), Item("GoblinLegband") } } };
+        humanoid.m_randomSets = new[] { new Humanoid.ItemSet { m_items = new[] { Item("GoblinHelmet"), Item("GoblinLegband") } } };
 
         var visual = Child("Visual", root.transform);
         var bones = Skeleton(visual.transform);

@@ -111,16 +111,6 @@ namespace UnityEngine
             _values[name] = value;
         }
 
-        public bool GetBool(string name)
-        {
-            return _values.TryGetValue(name, out object v) && v is bool b && b;
-        }
-
-        public float GetFloat(string name)
-        {
-            return _values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        }
-
         // A humanoid rig's bone is the descendant named after it, e.g. "Head".
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {

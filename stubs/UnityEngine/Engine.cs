@@ -12,9 +12,9 @@ namespace UnityEngine
     // destroy queue, in that order.
     public static class Engine
     {
-        public static float Step = 0.05f;
+        internal const float Step = 0.05f;
 
-        public static int FrameCount { get; private set; }
+        internal static int FrameCount { get; private set; }
 
         // Game time in seconds, kept as a double so a long run doesn't drift.
         internal static double Now;

@@ -100,12 +100,12 @@ namespace UnityEngine
             return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         }
 
-        public static float Dot(Vector3 a, Vector3 b)
+        internal static float Dot(Vector3 a, Vector3 b)
         {
             return a.x * b.x + a.y * b.y + a.z * b.z;
         }
 
-        public static Vector3 Cross(Vector3 a, Vector3 b)
+        internal static Vector3 Cross(Vector3 a, Vector3 b)
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
@@ -343,8 +343,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float Deg2Rad = (float)(Math.PI / 180.0);
-        public const float Rad2Deg = (float)(180.0 / Math.PI);
+        internal const float Deg2Rad = (float)(Math.PI / 180.0);
+        internal const float Rad2Deg = (float)(180.0 / Math.PI);
 
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
@@ -355,11 +355,11 @@ namespace UnityEngine
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Exp(float power) => (float)Math.Exp(power);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Asin(float f) => (float)Math.Asin(f);
+        internal static float Sqrt(float f) => (float)Math.Sqrt(f);
+        internal static float Sin(float f) => (float)Math.Sin(f);
+        internal static float Cos(float f) => (float)Math.Cos(f);
+        internal static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        internal static float Asin(float f) => (float)Math.Asin(f);
 
         // Wraps t into 0..length, so a hue of 1.2 reads as 0.2 and -0.1 as 0.9.
         public static float Repeat(float t, float length)
