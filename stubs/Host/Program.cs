@@ -108,9 +108,10 @@ namespace Host
                         break;
                 }
             }
-            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+            catch (Exception e)
             {
-                System.Console.WriteLine($"[host] couldn't read '{line}': {e.Message}");
+                // A bad line, or a button that throws, is reported and the game goes on, as the menu's would.
+                System.Console.WriteLine($"[host] '{line}' failed: {e.GetType().Name}: {e.Message}");
             }
         }
 
