@@ -2,7 +2,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using static FulingHeckler.Tests.HeckleTests;
@@ -123,51 +122,78 @@ namespace FulingHeckler.Tests
             client.WaitFor(@"\[hud TopLeft\] Loot table: 1 entries\.$");
         }
 
-        /// <summary>
-        /// A server speaking another protocol, played by the test itself in the stand-in network's
-        /// wire format: it answers each hello with a look of protocol 3.
-        /// </summary>
         [Fact]
         public void AProtocolMismatchIsSaidOnceAndTheOwnGoblinStays()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var fake = Task.Run(() =>
-            {
-                using var socket = listener.AcceptTcpClient();
-                var r = new BinaryReader(socket.GetStream());
-                var w = new BinaryWriter(socket.GetStream());
-                r.ReadByte(); long client = r.ReadInt64(); r.ReadString();
-                w.Write((byte)2); w.Write(77L); w.Write("Old Server"); w.Flush();
-                while (true)
-                {
-                    byte kind = r.ReadByte();
-                    if (kind == 4) { r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); continue; }
-                    r.ReadInt64(); r.ReadInt64();
-                    int method = r.ReadInt32();
-                    r.ReadBytes(r.ReadInt32());
-                    if (method != "FulingHeckler_Hello".GetStableHashCode()) continue;
-                    var look = new ZPackage();
-                    look.Write(3);
-                    look.Write("2.0.0");
-                    var data = look.GetArray();
-                    // Twice, as a server that re-sends would; the player hears of it once.
-                    for (int i = 0; i < 2; i++)
-                    {
-                        w.Write((byte)3); w.Write(77L); w.Write(client); w.Write("FulingHeckler_Look".GetStableHashCode());
-                        w.Write(data.Length); w.Write(data); w.Flush();
-                    }
-                }
-            });
+            var look = new ZPackage();
+            look.Write(3);
+            look.Write("2.0.0");
+            // Twice, as a server that re-sends would; the player hears of it once.
+            int port = FakeServer(look, look);
             using var host = new HostRun($"--connect {port}", Speed);
             host.Send("wait 3", "heckler summon", "wait 3");
             host.WaitFor(@"\[bubble\] Rocko: ");
             var output = host.Finish();
-            listener.Stop();
 
             Assert.Single(Regex.Matches(output, @"\[Warning:Fuling Heckler\] Server sync: The server has Fuling Heckler 2\.0\.0 and you have 1\.0\.0\."));
             Assert.Contains("[hud TopLeft] Fuling Heckler: The server has Fuling Heckler 2.0.0 and you have 1.0.0.", output);
+        }
+
+        [Fact]
+        public void AFulingTypeTheGameLacksFallsBackToText()
+        {
+            var look = new ZPackage();
+            look.Write(2);
+            look.Write("1.0.0");
+            look.Write(true);
+            foreach (var text in new[] { "Grubnik", "Troll", "", "", "GoblinTorch", "" }) look.Write(text);
+            foreach (var number in new[] { "1", "0", "0", "0", "1" }) look.Write(number);
+            look.Write(false);
+            foreach (var number in new[] { "0", "0", "0" }) look.Write(number);
+            using var host = new HostRun($"--connect {FakeServer(look)}", Speed);
+            host.WaitFor(@"using the server's goblin \('Grubnik'\)");
+            host.Send("heckler summon");
+            host.WaitFor(@"No creature called 'Troll' in this game\. Check 'Fuling Type' in the config\.");
+            host.WaitFor(@"\[chat\] Grubnik: ");
+        }
+
+        /// <summary>
+        /// A server played by the test itself in the stand-in network's wire format: it welcomes one
+        /// game and answers its hello with the given looks. Returns its port.
+        /// </summary>
+        private static int FakeServer(params ZPackage[] looks)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using var socket = listener.AcceptTcpClient();
+                listener.Stop();
+                var r = new BinaryReader(socket.GetStream());
+                var w = new BinaryWriter(socket.GetStream());
+                r.ReadByte(); long client = r.ReadInt64(); r.ReadString();
+                w.Write((byte)2); w.Write(77L); w.Write("Old Server"); w.Flush();
+                try
+                {
+                    while (true)
+                    {
+                        byte kind = r.ReadByte();
+                        if (kind == 4) { r.ReadSingle(); r.ReadSingle(); r.ReadSingle(); continue; }
+                        r.ReadInt64(); r.ReadInt64();
+                        int method = r.ReadInt32();
+                        r.ReadBytes(r.ReadInt32());
+                        if (method != "FulingHeckler_Hello".GetStableHashCode()) continue;
+                        foreach (var look in looks)
+                        {
+                            var data = look.GetArray();
+                            w.Write((byte)3); w.Write(77L); w.Write(client); w.Write("FulingHeckler_Look".GetStableHashCode());
+                            w.Write(data.Length); w.Write(data); w.Flush();
+                        }
+                    }
+                }
+                catch (IOException) { /* the game closed */ }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 }
