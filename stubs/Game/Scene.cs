@@ -131,15 +131,7 @@ public class Game : MonoBehaviour
         }
     }
 
-    // The camera sits at the player's eyes and looks where he faces.
-    private void LateUpdate()
-    {
-        var p = Player.m_localPlayer;
-        var cam = Camera.main;
-        if (p == null || cam == null) return;
-        cam.transform.position = p.transform.position + Vector3.up * 1.6f;
-        cam.transform.rotation = p.transform.rotation;
-    }
+    private void LateUpdate() => World.FollowCamera();
 }
 
 public static class Utils

@@ -200,7 +200,8 @@ public static class World
         return p != null;
     }
 
-    private static void FollowCamera()
+    /// <summary>The camera sits at the player's eyes and looks where he faces.</summary>
+    internal static void FollowCamera()
     {
         var p = Player.m_localPlayer;
         var cam = Camera.main;
