@@ -110,9 +110,10 @@ namespace FulingHeckler.Tests
             client.WaitFor("Gifter: started");
             server.Send("set 7 - Thief & Gifter/Gifter Gifts Max 4");
             client.WaitFor("Server settings: the server changed its settings.");
-            Assert.Equal("3", client.Setting("Gifter Gifts Max"));
-            Assert.Equal("false", client.Setting("Gifter"));
-            Assert.Equal("0", client.Setting("Coin Thief Fee"));
+            // A change of the client's own saves the whole file, which still keeps its own synced values.
+            client.Send("set 1 - General/Text Position Center");
+            client.WaitFor("Text Position = Center");
+            AssertOwnFile(client);
             // The server goes, and with it what it imposed.
             server.Finish();
             server.Dispose();
@@ -120,6 +121,16 @@ namespace FulingHeckler.Tests
             client.WaitFor("Server settings: your own settings are back in force.");
             client.Send("menu 7 - Thief & Gifter/Reload Loot Table");
             client.WaitFor(@"\[hud TopLeft\] Loot table: 1 entries\.$");
+            client.Finish();
+            AssertOwnFile(client);
+        }
+
+        private static void AssertOwnFile(HostRun client)
+        {
+            Assert.Equal("Center", client.Setting("Text Position"));
+            Assert.Equal("3", client.Setting("Gifter Gifts Max"));
+            Assert.Equal("false", client.Setting("Gifter"));
+            Assert.Equal("0", client.Setting("Coin Thief Fee"));
         }
 
         [Fact]

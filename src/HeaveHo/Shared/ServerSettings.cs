@@ -39,6 +39,8 @@ namespace HeaveHo.Shared
         private readonly Dictionary<string, string> _serverTexts = new Dictionary<string, string>();
         // Server side: the clients that asked, so a change reaches each of them.
         private readonly HashSet<long> _listeners = new HashSet<long>();
+        // Every live instance, for the patch below that keeps the server's values out of the file.
+        private static readonly List<ServerSettings> Live = new List<ServerSettings>();
 
         private object _registeredOn;
         private float _askedAt;
@@ -50,6 +52,7 @@ namespace HeaveHo.Shared
             _rpc = guid + ".ServerSettings";
             _config = config;
             _log = log;
+            Live.Add(this);
         }
 
         /// <summary>Marks an entry as the server's to decide, and hands the same entry back.</summary>
@@ -200,8 +203,7 @@ namespace HeaveHo.Shared
         }
 
         /// <summary>
-        /// The server's value is put in force without the settings file taking it, so the file
-        /// keeps the player's own.
+        /// The server's value is put in force without saving the file for it.
         /// </summary>
         private void SetWithoutSaving(ConfigEntryBase entry, string value)
         {
@@ -227,6 +229,22 @@ namespace HeaveHo.Shared
             if (imposed) _log.LogInfo("Server settings: your own settings are back in force.");
         }
 
+        /// <summary>
+        /// The settings file is written from each entry's serialized value whenever anything in
+        /// it is saved, so while the server's value is in force the file is handed the player's own.
+        /// </summary>
+        [HarmonyPatch(typeof(ConfigEntryBase), nameof(ConfigEntryBase.GetSerializedValue))]
+        private static class KeepOwnInFile
+        {
+            private static bool Prefix(ConfigEntryBase __instance, ref string __result)
+            {
+                var owner = Live.FirstOrDefault(s => s._own.ContainsKey(__instance));
+                if (owner == null) return true;
+                __result = owner._own[__instance];
+                return false;
+            }
+        }
+
         public void Dispose()
         {
             try
@@ -242,6 +260,7 @@ namespace HeaveHo.Shared
                 _log.LogWarning($"Server settings: couldn't let go of its message ({e.Message}).");
             }
             Leave();
+            Live.Remove(this);
         }
     }
 }

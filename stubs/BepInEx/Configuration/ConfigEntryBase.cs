@@ -1,5 +1,6 @@
 // Stand-in for BepInEx (the mod loader): one bound setting, seen without its type. Plain code so the plugin can run without the loader.
 using System;
+using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 
 namespace BepInEx.Configuration
@@ -30,7 +31,9 @@ namespace BepInEx.Configuration
 
         public abstract object BoxedValue { get; set; }
 
-        // The value as it is written in the settings file.
+        // The value as it is written in the settings file. The plugin patches it, so it is never
+        // inlined where Harmony's patch would be missed.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetSerializedValue()
         {
             return ValueText.Write(BoxedValue);
