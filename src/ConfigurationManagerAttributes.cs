@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 /// place in its section, whether it hides behind "show advanced", and a drawer of its own for the
 /// buttons. The menu looks these fields up by name, so the names stay as they are.
 /// </summary>
-internal sealed class ConfigurationManagerAttributes
+internal class ConfigurationManagerAttributes
 {
     public int? Order;
     public bool? IsAdvanced;

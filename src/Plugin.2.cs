@@ -1038,7 +1038,7 @@ namespace FulingHeckler
             Decision d = QuipPicker.Decide(Quips, ev, count, settings,
                 now - _lastCommentTime, IsCategoryEnabled(ev.Category), _rng);
 
-            DebugLog($"Death: hitType={info.HitType} killer={info.KillerPrefab ?? "-"} -> {ev.Key} ({ev.Category}, chain {string.Join(" > ", ev.Chain)}), count={count}, {d.Reason}");
+            DebugLog($"Death: hitType={info.HitType} killer={info.KillerPrefab ?? "-"} -> {ev.Key} ({ev.Category}), count={count}, {d.Reason}");
 
             // No line means no comment. Neither the cooldown nor the message is touched.
             if (d.Line == null) return;

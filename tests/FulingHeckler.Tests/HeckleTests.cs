@@ -71,11 +71,11 @@ namespace FulingHeckler.Tests
             var output = HostRun.Run(string.Join("\n", DebugOn, TextOnly, "die Drowning", "wait 6", "die Tree", "wait 6",
                 "die Self", "wait 6", "die EnemyHit Troll", "wait 6", "goto 300 0", "die EnemyHit Eikthyr", "wait 6"));
 
-            Assert.Contains("-> drowning (Environment, chain drowning > generic)", output);
-            Assert.Contains("-> tree (Trees, chain tree > generic)", output);
-            Assert.Contains("-> self (FriendlyFire, chain self > generic)", output);
-            Assert.Contains("killer=Troll -> enemy:troll (Creatures, chain enemy:troll > enemy > generic)", output);
-            Assert.Contains("killer=Eikthyr -> enemy:eikthyr (Creatures, chain enemy:eikthyr > boss > enemy > generic)", output);
+            Assert.Contains("-> drowning (Environment)", output);
+            Assert.Contains("-> tree (Trees)", output);
+            Assert.Contains("-> self (FriendlyFire)", output);
+            Assert.Contains("killer=Troll -> enemy:troll (Creatures)", output);
+            Assert.Contains("killer=Eikthyr -> enemy:eikthyr (Creatures)", output);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace HeaveHo.Shared
     /// change. The client puts them in force without writing them into its own settings file, and
     /// gets its own back when it leaves the server or the mod unloads.
     /// </summary>
-    internal sealed class ServerSettings : IDisposable
+    internal class ServerSettings : IDisposable
     {
         /// <summary>What is known of the server this game is connected to.</summary>
         public enum ServerMod { Offline, Checking, HasMod, NoMod }
