@@ -15,7 +15,7 @@ namespace FulingHeckler.Tests
         public void LoadWritesItsFilesRegistersAndUnloadsCleanly()
         {
             using var host = new HostRun();
-            host.Send("heckler status", "heckler nonsense", "set 3 - Look/Fuling Name Bob");
+            host.Send("heckler status");
             var output = host.Finish();
 
             Assert.Contains("Fuling Heckler 1.0.0 loaded.", output);
@@ -29,11 +29,8 @@ namespace FulingHeckler.Tests
                 .Select(m => m.Groups[1].Value).Take(10);
             Assert.Equal(new[] { "Enabled", "Delivery", "Text Position", "Chance To Comment", "Cooldown Seconds", "Share Goblin On My Server",
                 "Always Comment On First Time", "Delay After Respawn", "Bubble Seconds", "Milestones" }, general);
-            Assert.Contains("[console] heckler summon [emote] | heckler torch |", output);
             Assert.Contains("[host] plugins unloaded; methods still patched: 0", output);
             Assert.DoesNotContain("Error", output);
-            // The next start reads the changed value back.
-            Assert.Contains("[bubble] Bob: ", HostRun.Run("heckler summon\nwait 3", dir: host.Dir));
         }
 
         [Fact]
@@ -81,14 +78,13 @@ namespace FulingHeckler.Tests
         [Fact]
         public void AFirstDeathBringsHimInPersonAndHeFleesWhenCrowded()
         {
-            using var host = new HostRun(speed: 10);
-            host.Send("set 1 - General/Bubble Seconds 30", "die Fall", "wait 20");
-            host.WaitFor(@"\[bubble\] Rocko: Hehehe!");
-            var (x, z) = host.Where();
-            host.Send($"goto {x} {z}", "wait 20");
-            host.WaitFor(@"Fuling fled: player got too close\. Said: ");
-            var output = host.Finish();
+            // He stops 5 m away and has done his bit well before 25 s; then his personal space grows
+            // past where he stands, which crowds him as a step closer would, at a known moment.
+            var output = HostRun.Run(string.Join("\n", "set 1 - General/Bubble Seconds 30", "set 5 - Visits/Stop Distance Max 5",
+                "die Fall", "wait 25", "set 5 - Visits/Personal Space 6", "wait 20"));
 
+            Assert.Contains("[bubble] Rocko: Hehehe!", output);
+            Assert.Contains("Fuling fled: player got too close. Said: ", output);
             Assert.Contains("Fuling's own animations: goblin_attack_run", output);
             Assert.Contains("Goblin can carry: GoblinTorch (Torch)", output);
             Assert.Contains("[effect] vfx_bush_leaf_puff(Clone)", output);

@@ -103,14 +103,20 @@ namespace FulingHeckler.Tests
             throw new Xunit.Sdk.XunitException($"no line matched '{pattern}'. Output:\n{Output}");
         }
 
-        /// <summary>Where his goblin is now, on the ground plane.</summary>
-        public (float X, float Z) Where()
-        {
-            Send("heckler where");
-            var m = WaitFor(@"Fuling at (\S+) \S+ ([^,\s]+)");
-            return (float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
+        private const string FulingAt = @"Fuling at (\S+) \S+ ([^,\s]+)";
+
+        /// <summary>
+        /// Where his goblin was, on the ground plane, at the next `heckler where` the test sent. The
+        /// question goes with the lines before it, so the game answers at a known moment.
+        /// </summary>
+        public (float X, float Z) Where() => Position(WaitFor(FulingAt));
+
+        /// <summary>The answers to every `heckler where` in a run's output, in order.</summary>
+        public static (float X, float Z)[] Positions(string output) => Regex.Matches(output, FulingAt).Select(Position).ToArray();
+
+        private static (float X, float Z) Position(Match m) =>
+            (float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
                 float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
-        }
 
         /// <summary>The heading, in degrees, that faces a point from the spawn point.</summary>
         public static string Facing(float x, float z) =>

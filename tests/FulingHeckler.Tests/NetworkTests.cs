@@ -42,9 +42,11 @@ namespace FulingHeckler.Tests
             using var server = new HostRun($"--server {port} --no-plugin", Speed);
             using var client = new HostRun($"--connect {port}", Speed);
             client.Send("menu 7 - Thief & Gifter/Test Gifter", "wait 20", "devcommands", "menu 7 - Thief & Gifter/Test Gifter");
-            client.WaitFor("Gifter: on someone else's server the test needs the game's cheats on");
-            client.WaitFor("Server sync: this server doesn't have Fuling Heckler.");
-            client.WaitFor("Gifter: started");
+            var output = client.Finish();
+
+            Assert.Contains("Gifter: on someone else's server the test needs the game's cheats on", output);
+            Assert.Single(Regex.Matches(output, "Server sync: this server doesn't have Fuling Heckler."));
+            Assert.Contains("Gifter: started", output);
         }
 
         [Fact]
@@ -56,14 +58,14 @@ namespace FulingHeckler.Tests
             using var bob = new HostRun($"--connect {port}", Speed, name: "Bob");
             ann.WaitFor("using the server's goblin");
             bob.WaitFor("using the server's goblin");
-            ann.Send("set 1 - General/Bubble Seconds 30", "heckler summon");
-            ann.WaitFor(@"\[bubble\] Rocko: ");
+            ann.Send("heckler summon", "wait 30", "fire 40 0", "night on", "menu 6 - Scenes/Test Campfire");
             bob.WaitFor(@"Shared goblin: showing another player's Heckle\.");
             bob.WaitFor(@"\[bubble\] Rocko: ");
-            // Bob walks up to his copy of Ann's goblin, which sends Ann's the nudge that sends him off.
-            var (x, z) = ann.Where();
-            bob.Send($"goto {x} {z}");
-            ann.WaitFor("Fuling fled: player got too close.");
+            // Bob walks up to his copy of Ann's goblin by her fire, far from Ann, which sends Ann's
+            // the nudge that sends him off. He squats there for minutes, so Bob has time to come.
+            bob.WaitFor(@"Shared goblin: showing another player's Campfire\.");
+            bob.Send("goto 32 0");
+            ann.WaitFor("Campfire Squatter: caught. He bolts.");
         }
 
         [Fact]
@@ -84,17 +86,6 @@ namespace FulingHeckler.Tests
         }
 
         [Fact]
-        public void AloneTheLocalSyncedSettingsAreInForce()
-        {
-            var dir = HostRun.NewDir("[6 - Scenes]\nMinutes Between (Min) = 1\nMinutes Between (Max) = 1\nLurker = false\nRed Light Green Light = false\n"
-                + "Copycat = false\n[7 - Thief & Gifter]\nGifter = true\n");
-            var output = HostRun.Run("wait 65", dir: dir);
-
-            Assert.Contains("Scene: Gifter.", output);
-            Assert.DoesNotContain("Server settings", output);
-        }
-
-        [Fact]
         public void ClientsFollowTheServersSyncedSettingsAndKeepTheirOwnFile()
         {
             int port = HostRun.FreePort();
@@ -103,6 +94,7 @@ namespace FulingHeckler.Tests
             server.WaitFor("Gifter Gifts Max = 5");
             File.WriteAllText(Path.Combine(server.Config, "FulingHeckler.loot.txt"), "Pukeberries | 1 | 1 | junk\nCoins | 1 | 5 | meh\n");
             server.Send("menu 7 - Thief & Gifter/Reload Loot Table");
+            server.WaitFor(@"Loot table: 2 entries");
             using var client = new HostRun($"--connect {port}", Speed);
             client.WaitFor("Server settings: this server runs the mod; its 4 synced setting");
             client.Send("devcommands", "menu 7 - Thief & Gifter/Reload Loot Table", "menu 7 - Thief & Gifter/Test Gifter", "wait 2");

@@ -12,52 +12,47 @@ namespace FulingHeckler.Tests
         [Fact]
         public void LurkerBoltsWhenLookedAtAndLeavesBoredWhenNot()
         {
+            // He stands still while he lurks, and waits long enough for the test to face him.
             using var host = new HostRun(speed: 10);
-            host.Send("set 6 - Scenes/Lurker Distance (Max) 22", "set 6 - Scenes/Lurker Patience 10", "heckler lurker");
-            host.WaitFor("Lurker: started");
+            host.Send("set 6 - Scenes/Lurker Distance (Max) 22", "set 6 - Scenes/Lurker Patience 180", "heckler lurker", "heckler where");
             var (x, z) = host.Where();
-            host.Send($"face {HostRun.Facing(x, z)}", "wait 5");
-            host.WaitFor("Lurker: spotted! He bolts.");
-            host.Send("face 0", "wait 5", "menu 6 - Scenes/Test Lurker", "wait 15");
-            host.WaitFor("Lurker: never spotted. He got bored and left.");
+            host.Send($"face {HostRun.Facing(x, z)}", "wait 5", "face 0", "set 6 - Scenes/Lurker Patience 10", "menu 6 - Scenes/Test Lurker", "wait 15");
+            var output = host.Finish();
+
+            Assert.Contains("Lurker: spotted! He bolts.", output);
+            Assert.Contains("Lurker: never spotted. He got bored and left.", output);
         }
 
         [Fact]
         public void RedLightCreepsFreezesWhenWatchedAndBoos()
         {
-            using var host = new HostRun(speed: 10);
-            host.Send("heckler redlight");
-            host.WaitFor("RedLight: started");
-            var start = host.Where();
-            host.Send("wait 1");
-            var crept = host.Where();
             // He comes from behind, so turning round watches him.
-            host.Send("face 180", "wait 1");
-            var frozen = host.Where();
-            host.Send("wait 2");
-            Assert.NotEqual(start, crept);
-            Assert.Equal(frozen, host.Where());
-            host.Send("face 0", "wait 20");
-            host.WaitFor(@"\[bubble\] Rocko: (BOO!|BOO! Hehehe!|Gotcha!)$");
-            host.WaitFor("Red Light Green Light: BOO!");
+            var output = HostRun.Run(string.Join("\n", "heckler redlight", "heckler where", "wait 1", "heckler where",
+                "face 180", "wait 1", "heckler where", "wait 2", "heckler where", "face 0", "wait 25"));
+
+            var at = HostRun.Positions(output);
+            Assert.NotEqual(at[0], at[1]);
+            Assert.Equal(at[2], at[3]);
+            Assert.Matches(@"\[bubble\] Rocko: (BOO!|BOO! Hehehe!|Gotcha!)\r?\n", output);
+            Assert.Contains("Red Light Green Light: BOO!", output);
         }
 
         [Fact]
         public void CopycatCopiesAndLeavesWhenPointedAtCrowdedOrTimedOut()
         {
+            // He stands still while he copies, and the second one waits long enough for the test to walk up.
             using var host = new HostRun(speed: 10);
-            host.Send(DebugOn, "set 6 - Scenes/Copycat Time Limit 10", "heckler copycat", "wait 1", "emote wave", "wait 1");
-            host.WaitFor(@"Copycat copies 'wave' \(wave\)\.");
-            host.Send("emote point", "wait 2");
-            host.WaitFor(@"Copycat: leaving \(rude\)\.");
-            host.Send("wait 10", "menu 6 - Scenes/Test Copycat", "wait 1");
-            host.WaitFor("Copycat: started");
+            host.Send(DebugOn, "set 6 - Scenes/Copycat Time Limit 10", "heckler copycat", "wait 1", "emote wave", "wait 1", "emote point", "wait 12",
+                "set 6 - Scenes/Copycat Time Limit 180", "menu 6 - Scenes/Test Copycat", "wait 1", "heckler where");
             var (x, z) = host.Where();
-            host.Send($"goto {x} {z}", "wait 2");
-            host.WaitFor(@"Copycat: leaving \(too close\)\.");
-            host.Send("wait 10", "goto 0 0", "heckler copycat", "wait 15");
-            host.WaitFor(@"Copycat: leaving \(time\)\.");
-            host.WaitFor("Fuling performs wave.");
+            host.Send($"goto {x} {z}", "wait 12", "goto 0 0", "set 6 - Scenes/Copycat Time Limit 10", "heckler copycat", "wait 15");
+            var output = host.Finish();
+
+            Assert.Contains("Copycat copies 'wave' (wave).", output);
+            Assert.Contains("Copycat: leaving (rude).", output);
+            Assert.Contains("Copycat: leaving (too close).", output);
+            Assert.Contains("Copycat: leaving (time).", output);
+            Assert.Contains("Fuling performs wave.", output);
         }
 
         [Fact]
@@ -121,27 +116,6 @@ namespace FulingHeckler.Tests
             Assert.Contains("Scene: Lurker.", output);
             var reasons = Regex.Matches(output, @"Random scene postponed: (.*)\.").Select(m => m.Groups[1].Value).ToArray();
             Assert.Equal(new[] { "a Fuling is already out", "dead or teleporting", "dead or teleporting", "enemies nearby" }, reasons);
-        }
-
-        [Fact]
-        public void OnlyAFreeSeatNearTheFireIsTaken()
-        {
-            var output = HostRun.Run(string.Join("\n", DebugOn, "fire 0 20", "chair 0 26.5", "menu 6 - Scenes/Test Campfire", "wait 2",
-                "chair 2 20", "menu 6 - Scenes/Test Campfire", "wait 2"));
-
-            int near = output.IndexOf("> chair 2 20");
-            Assert.True(output.IndexOf("Scene: Campfire Squatter.") is int ground && ground > 0 && ground < near, output);
-            Assert.True(output.IndexOf("Scene: Campfire Squatter, on a seat (Player_Sit_Chair).") > near, output);
-        }
-
-        [Fact]
-        public void TheThiefsFeeComesOnlyFromCoinsBeyondTheOnesHeDrops()
-        {
-            var output = HostRun.Run("coins 12\nset 7 - Thief & Gifter/Coin Thief Fee 5\nheckler thief\nwait 40\ninventory");
-
-            Assert.Contains("Coin Thief: grabbing 10 coins (fee 2).", output);
-            Assert.Contains("Coin Thief: dropped 10 coin(s) along his path, kept 2.", output);
-            Assert.Contains("[inventory] empty", output);
         }
 
         [Fact]

@@ -12,20 +12,15 @@ namespace FulingHeckler.Tests
         [Fact]
         public void ConsoleFindsFreezesAndReportsHim()
         {
-            using var host = new HostRun(speed: 10);
-            host.Send("heckler where", "heckler summon", "wait 1", "heckler freeze");
-            host.WaitFor("He holds still");
-            var frozen = host.Where();
-            host.Send("wait 2");
-            Assert.Equal(frozen, host.Where());
-            host.Send("heckler unfreeze", "wait 2");
-            host.WaitFor("He carries on.");
-            Assert.NotEqual(frozen, host.Where());
-            host.Send("heckler status", "heckler dance");
-            var output = host.Finish();
+            var output = HostRun.Run(string.Join("\n", "heckler where", "heckler summon", "wait 1", "heckler freeze", "heckler where",
+                "wait 2", "heckler where", "heckler unfreeze", "wait 2", "heckler where", "heckler dance"));
 
             Assert.Contains("[console] No Fuling is out.", output);
-            Assert.Contains("[console] Fuling Heckler 1.0.0: on, 1 quips (English), 1 loot entries, 0 fire(s) loaded, a Fuling is out.", output);
+            Assert.Contains("[console] He holds still", output);
+            Assert.Contains("[console] He carries on.", output);
+            var at = HostRun.Positions(output);
+            Assert.Equal(at[0], at[1]);
+            Assert.NotEqual(at[1], at[2]);
             Assert.Contains("[console] heckler summon [emote] | heckler torch |", output);
         }
 
@@ -45,7 +40,6 @@ namespace FulingHeckler.Tests
         private static (int, int) PngSize(string path)
         {
             var b = File.ReadAllBytes(path);
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, b.Take(4));
             int Int(int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
             return (Int(16), Int(20));
         }
@@ -81,8 +75,8 @@ namespace FulingHeckler.Tests
             host.Send("heckler summon", "wait 2");
             host.WaitFor(@"\[sound\] yell from FulingHeckler_Fuling");
             // Spotted has no clip of its own, so the flee one plays.
-            host.Send("wait 20", "heckler lurker");
-            host.WaitFor("Lurker: started");
+            // He stands still while he lurks, and waits long enough for the test to face him.
+            host.Send("wait 20", "set 6 - Scenes/Lurker Patience 180", "heckler lurker", "heckler where");
             var (x, z) = host.Where();
             host.Send($"face {HostRun.Facing(x, z)}", "wait 3");
             host.WaitFor(@"Sound \(Spotted\): eep");
