@@ -7,11 +7,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
+        // The version is taken so the plugin's attribute keeps the real loader's three arguments;
+        // nothing here reads it, so it isn't kept.
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         // The unique id: it names the plugin's settings file and its GameObject.
@@ -19,7 +20,5 @@ namespace BepInEx
 
         // The readable name: the plugin's log lines carry it.
         public string Name { get; }
-
-        public string Version { get; }
     }
 }

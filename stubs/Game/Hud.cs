@@ -3,13 +3,12 @@
 // Plain code so the plugin can run without the game.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
 public class Talker
 {
-    public enum Type { Whisper, Normal, Shout }
+    public enum Type { Normal }
 }
 
 public class Chat : MonoBehaviour
@@ -57,7 +56,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -89,7 +87,7 @@ public class Terminal : MonoBehaviour
             AddString($"Unknown command '{args[0]}'.");
             return;
         }
-        try { command.Run(new ConsoleEventArgs { Args = args, FullLine = line, Context = this }); }
+        try { command.Run(new ConsoleEventArgs { Args = args, Context = this }); }
         catch (Exception e) { AddString($"'{args[0]}' failed: {e.Message}"); }
     }
 }

@@ -75,8 +75,6 @@ public class Inventory
     private const int Slots = 32;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 

@@ -108,12 +108,9 @@ public class Pathfinding : MonoBehaviour
 /// <summary>The running game: it spawns the local player at the start and respawns him after a death.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     public static int m_worldLevel;
 
     public float m_respawnWait = 4f;
-
-    private void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()

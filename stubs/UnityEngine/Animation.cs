@@ -48,7 +48,6 @@ namespace UnityEngine
     public enum AnimatorControllerParameterType
     {
         Float,
-        Int,
         Bool,
         Trigger
     }
@@ -61,9 +60,7 @@ namespace UnityEngine
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate,
-        CullUpdateTransforms,
-        CullCompletely
+        AlwaysAnimate
     }
 
     public enum HumanBodyBones

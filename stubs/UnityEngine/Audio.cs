@@ -21,9 +21,7 @@ namespace UnityEngine
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     public enum AudioType

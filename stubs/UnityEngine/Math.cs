@@ -51,9 +51,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
@@ -343,23 +341,14 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        internal const float Deg2Rad = (float)(Math.PI / 180.0);
-        internal const float Rad2Deg = (float)(180.0 / Math.PI);
-
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Exp(float power) => (float)Math.Exp(power);
-        internal static float Sqrt(float f) => (float)Math.Sqrt(f);
-        internal static float Sin(float f) => (float)Math.Sin(f);
-        internal static float Cos(float f) => (float)Math.Cos(f);
-        internal static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        internal static float Asin(float f) => (float)Math.Asin(f);
 
         // Wraps t into 0..length, so a hue of 1.2 reads as 0.2 and -0.1 as 0.9.
         public static float Repeat(float t, float length)
@@ -446,26 +435,14 @@ namespace UnityEngine
         {
             return new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 
     public struct Rect
     {
-        public float x;
-        public float y;
-        public float width;
-        public float height;
-
+        // Nothing is ever drawn, so ReadPixels has nothing to copy and never reads the area it is
+        // given; the rectangle keeps none of it.
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
     }
 }

@@ -37,19 +37,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            Console.Out.WriteLine("[Info   : Unity Log] " + message);
-        }
-
         public static void LogWarning(object message)
         {
             Console.Out.WriteLine("[Warning: Unity Log] " + message);
-        }
-
-        public static void LogError(object message)
-        {
-            Console.Out.WriteLine("[Error  : Unity Log] " + message);
         }
     }
 }

@@ -110,8 +110,8 @@ namespace UnityEngine
         // The game's layer numbers for the names the plugin and the world use.
         private static readonly Dictionary<string, int> Layers = new Dictionary<string, int>
         {
-            { "Default", 0 }, { "UI", 5 }, { "character", 9 }, { "piece", 10 }, { "terrain", 11 },
-            { "item", 12 }, { "static_solid", 15 }, { "piece_nonsolid", 16 }, { "Default_small", 20 },
+            { "Default", 0 }, { "piece", 10 }, { "terrain", 11 },
+            { "static_solid", 15 }, { "piece_nonsolid", 16 }, { "Default_small", 20 },
             { "vehicle", 28 }
         };
 

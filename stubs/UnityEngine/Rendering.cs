@@ -132,10 +132,7 @@ namespace UnityEngine
 
     public enum CameraClearFlags
     {
-        Skybox,
-        SolidColor,
-        Depth,
-        Nothing
+        SolidColor
     }
 
     public class Camera : Behaviour
@@ -235,9 +232,8 @@ namespace UnityEngine
 
         public void ReadPixels(Rect source, int destX, int destY)
         {
-            // Unity reads from the active render texture; with none there is nothing to read.
-            if (RenderTexture.active == null) throw new InvalidOperationException("ReadPixels needs an active RenderTexture.");
-            // Nothing was ever drawn into it, so the pixels stay blank and there is nothing to copy.
+            // Nothing was ever drawn into the active render texture, so the pixels stay blank and
+            // there is nothing to copy.
         }
 
         public void Apply()

@@ -42,24 +42,9 @@ namespace BepInEx.Bootstrap
             }
         }
 
-        // One bad DLL must not stop the others, so a file that can't be read is logged and skipped.
         private static IEnumerable<Type> FindPluginTypes(string dll)
         {
-            Type[] types;
-            try
-            {
-                types = Assembly.LoadFrom(dll).GetExportedTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                types = e.Types.Where(t => t != null && t.IsPublic).ToArray();
-            }
-            catch (Exception e)
-            {
-                Log.LogError("Couldn't load " + dll + ": " + e.Message);
-                return Array.Empty<Type>();
-            }
-            return types.Where(t => !t.IsAbstract
+            return Assembly.LoadFrom(dll).GetExportedTypes().Where(t => !t.IsAbstract
                 && typeof(BaseUnityPlugin).IsAssignableFrom(t)
                 && t.GetCustomAttribute<BepInPlugin>() != null);
         }
@@ -67,13 +52,6 @@ namespace BepInEx.Bootstrap
         private static void StartPlugin(Type type, string dll)
         {
             var metadata = type.GetCustomAttribute<BepInPlugin>();
-            // Two plugins with one GUID would share a settings file, so only the first one starts.
-            if (PluginInfos.ContainsKey(metadata.GUID))
-            {
-                Log.LogWarning("Skipping " + type.FullName + ": a plugin with GUID " + metadata.GUID + " is already loaded.");
-                return;
-            }
-
             var info = new PluginInfo
             {
                 Metadata = metadata,

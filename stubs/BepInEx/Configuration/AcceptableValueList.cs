@@ -6,12 +6,8 @@ namespace BepInEx.Configuration
 {
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-            {
-                throw new ArgumentException("The list needs at least one value.", nameof(acceptableValues));
-            }
             AcceptableValues = acceptableValues;
         }
 
@@ -27,11 +23,6 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value)
         {
             return value is T v && AcceptableValues.Any(a => a.Equals(v));
-        }
-
-        internal override string DescribeForFile()
-        {
-            return "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => ValueText.Write(v)));
         }
     }
 }

@@ -5,12 +5,8 @@ namespace BepInEx.Configuration
 {
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0)
-            {
-                throw new ArgumentException("The range's minimum is above its maximum.", nameof(minValue));
-            }
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -37,11 +33,6 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value)
         {
             return value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
-        }
-
-        internal override string DescribeForFile()
-        {
-            return "# Acceptable value range: From " + ValueText.Write(MinValue) + " to " + ValueText.Write(MaxValue);
         }
     }
 }

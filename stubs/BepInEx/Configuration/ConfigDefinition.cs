@@ -9,8 +9,8 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
@@ -32,16 +32,6 @@ namespace BepInEx.Configuration
         public override int GetHashCode()
         {
             return HashCode.Combine(StringComparer.Ordinal.GetHashCode(Section), StringComparer.Ordinal.GetHashCode(Key));
-        }
-
-        public static bool operator ==(ConfigDefinition left, ConfigDefinition right)
-        {
-            return left is null ? right is null : left.Equals(right);
-        }
-
-        public static bool operator !=(ConfigDefinition left, ConfigDefinition right)
-        {
-            return !(left == right);
         }
 
         public override string ToString()

@@ -9,7 +9,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             // The default goes through the limits as well, so a default outside a range starts clamped.
             _value = defaultValue;

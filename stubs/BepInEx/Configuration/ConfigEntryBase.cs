@@ -9,12 +9,11 @@ namespace BepInEx.Configuration
     {
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 
@@ -25,9 +24,6 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
 
         public Type SettingType { get; }
-
-        // The default as the plugin gave it to Bind.
-        public object DefaultValue { get; }
 
         public abstract object BoxedValue { get; set; }
 

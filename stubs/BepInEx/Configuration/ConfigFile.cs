@@ -67,17 +67,6 @@ namespace BepInEx.Configuration
         // every caller shares one value.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!ValueText.CanConvert(typeof(T)))
-            {
-                throw new ArgumentException("Settings of type " + typeof(T).Name + " can't be written to the file.");
-            }
-            var limits = configDescription?.AcceptableValues;
-            if (limits != null && limits.ValueType != typeof(T))
-            {
-                throw new ArgumentException("The acceptable values of " + section + "." + key + " are for " + limits.ValueType.Name
-                    + ", but the setting is " + typeof(T).Name + ".");
-            }
-
             var definition = new ConfigDefinition(section, key);
             if (Entries.TryGetValue(definition, out var existing))
             {
@@ -164,7 +153,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        // The comment lines above a setting: its description, type, default and limits.
+        // The comment lines above a setting: its description.
         private static IEnumerable<string> Describe(ConfigEntryBase entry)
         {
             var lines = new List<string>();
@@ -175,13 +164,6 @@ namespace BepInEx.Configuration
                 {
                     lines.Add("## " + line);
                 }
-            }
-            lines.Add("# Setting type: " + entry.SettingType.Name);
-            lines.Add("# Default value: " + ValueText.Write(entry.DefaultValue));
-            string limits = entry.Description.AcceptableValues?.DescribeForFile();
-            if (limits != null)
-            {
-                lines.Add(limits);
             }
             return lines;
         }

@@ -8,11 +8,6 @@ namespace BepInEx.Configuration
     // The file must read the same on every machine, so numbers always use the invariant culture.
     internal static class ValueText
     {
-        internal static bool CanConvert(Type type)
-        {
-            return type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float) || type.IsEnum;
-        }
-
         internal static string Write(object value)
         {
             switch (value)
