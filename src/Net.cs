@@ -235,7 +235,7 @@ internal class Net : MonoBehaviour
     void OnLocalLookChanged()
     {
         if (!_registered || !IsServer || ZRoutedRpc.instance == null) return;
-        if (_modPeers.Count == 0) return;
+        if (ModPeerCount == 0) return;
         // Each change pushes the deadline one second out, so the broadcast goes out one second
         // after the last change.
         _broadcastAt = Time.time + 1f; // a slider drag fires a lot of changes; give it a moment to settle, then one message each
@@ -243,12 +243,12 @@ internal class Net : MonoBehaviour
 
     void BroadcastLook()
     {
-        foreach (var id in _modPeers)
+        foreach (var id in ModPeers)
         {
             try { SendLook(id); }
             catch (Exception e) { Plugin.Log.LogWarning($"Server sync: couldn't update a player ({e.Message})."); }
         }
-        Plugin.DebugLog($"Server sync: sent the new look to {_modPeers.Count} player(s).");
+        Plugin.DebugLog($"Server sync: sent the new look to {ModPeerCount} player(s).");
     }
 
     // ---- client side ----
