@@ -70,6 +70,7 @@ namespace FulingHeckler
             var before = new Dictionary<GameObject, int>();
             GameObject camObj = null;
             RenderTexture rt = null;
+            Texture2D shot = null;
             try
             {
                 var animator = actor.GetComponentInChildren<Animator>();
@@ -134,7 +135,7 @@ namespace FulingHeckler
                 RenderTexture.active = rt;
                 // The scene shot has no alpha because its background is the world, not the
                 // transparent clear colour.
-                var shot = new Texture2D(w, h, scene ? TextureFormat.RGB24 : TextureFormat.RGBA32, false);
+                shot = new Texture2D(w, h, scene ? TextureFormat.RGB24 : TextureFormat.RGBA32, false);
                 shot.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 shot.Apply();
                 RenderTexture.active = prev;
@@ -145,7 +146,6 @@ namespace FulingHeckler
                 // each other.
                 var path = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".png");
                 File.WriteAllBytes(path, shot.EncodeToPNG());
-                UnityEngine.Object.Destroy(shot);
                 return path;
             }
             catch (Exception e)
@@ -162,6 +162,7 @@ namespace FulingHeckler
                     if (kv.Key != null) kv.Key.layer = kv.Value;
                 }
                 if (camObj != null) UnityEngine.Object.Destroy(camObj);
+                if (shot != null) UnityEngine.Object.Destroy(shot);
                 if (rt != null)
                 {
                     rt.Release();
