@@ -1318,7 +1318,8 @@ namespace FulingHeckler
         {
             SetSpeed(0f);
             // The handler is added before the try, and the finally removes it when the loop ends
-            // or the coroutine breaks out with yield break.
+            // or the coroutine breaks out with yield break. OnDestroy removes it when he is
+            // destroyed mid-scene.
             Plugin.PlayerEmoted += OnPlayerEmote;
             float duration = Plugin.CopycatDuration.Value;
             float t = 0f;
@@ -1887,6 +1888,9 @@ namespace FulingHeckler
         private void OnDestroy()
         {
             OnDestroyNet();     // ends a shared visit, so nobody waits for a goblin that isn't there
+            // A destroyed object's coroutines stop without running their finally blocks, so a
+            // Copycat cut short would leave its handler on the static event.
+            Plugin.PlayerEmoted -= OnPlayerEmote;
             if (_show != null && _show.Puppet) return; // another player's goblin isn't ours to clean up
             // An actor replaced by a newer one is not "ours", so it won't end a rehearsal
             // belonging to the current goblin.
