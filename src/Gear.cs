@@ -77,7 +77,7 @@ namespace FulingHeckler
                     // Skinned pieces take the Fuling's bone array one to one, so every piece must
                     // have exactly as many bones as the body. A null bone array counts as zero.
                     var bad = pieces.FirstOrDefault(r => r.bones == null || r.bones.Length != bodyBones);
-                    if (bad != null) { reason = "'" + itemPrefabName + "' bends with the body and was made for a different skeleton " + string.Format("({0} bones vs the Fuling's {1})", (object)((bad.bones != null) ? bad.bones.Length : 0), (object)bodyBones); return false; }
+                    if (bad != null) { reason = "'" + itemPrefabName + "' bends with the body and was made for a different skeleton " + string.Format("({0} bones vs the Fuling's {1})", (bad.bones != null) ? bad.bones.Length : 0, bodyBones); return false; }
                     var go = SafeCopy(skinAttach.gameObject, itemPrefabName, out reason);
                     if (go == null) return false;
                     go.transform.SetParent(skinnedParent, false);
@@ -110,7 +110,7 @@ namespace FulingHeckler
                     if (!_loggedHeldScale)
                     {
                         _loggedHeldScale = true;
-                        Plugin.Log.LogInfo((object)string.Format("Item fit ({0}): bone scale {1}, item scale {2}, applied local scale {3}.", itemPrefabName, bone, rigidAttach.lossyScale, go.transform.localScale));
+                        Plugin.Log.LogInfo(string.Format("Item fit ({0}): bone scale {1}, item scale {2}, applied local scale {3}.", itemPrefabName, bone, rigidAttach.lossyScale, go.transform.localScale));
                     }
                     WakeEffects(go);
                     attached = go;
@@ -134,13 +134,13 @@ namespace FulingHeckler
                 // The staging object stays inactive, so a fresh copy under it never runs Awake or
                 // OnEnable before Strip removes its code.
                 _staging.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)_staging);
+                UnityEngine.Object.DontDestroyOnLoad(_staging);
             }
             var copy = UnityEngine.Object.Instantiate(source, _staging.transform, false);
             Strip(copy);
             // The copy is destroyed and refused if any network view survives Strip. It is still
             // inactive under the staging object here, so nothing on it has run.
-            if (copy.GetComponentInChildren<ZNetView>(true) != null) { UnityEngine.Object.DestroyImmediate((UnityEngine.Object)copy); reason = "safety check failed (network parts on item copy)"; return null; }
+            if (copy.GetComponentInChildren<ZNetView>(true) != null) { UnityEngine.Object.DestroyImmediate(copy); reason = "safety check failed (network parts on item copy)"; return null; }
             copy.name = name;
             copy.SetActive(true);
             return copy;
@@ -211,7 +211,7 @@ namespace FulingHeckler
             if (!_loggedEffects)
             {
                 _loggedEffects = true;
-                Plugin.Log.LogInfo((object)("Held item effects: 'equiped' part " + ((equiped != null) ? "found" : "not found") + ", " + string.Format("{0} light(s), {1} particle system(s).", (object)go.GetComponentsInChildren<Light>(true).Length, (object)go.GetComponentsInChildren<ParticleSystem>(true).Length)));
+                Plugin.Log.LogInfo("Held item effects: 'equiped' part " + ((equiped != null) ? "found" : "not found") + ", " + string.Format("{0} light(s), {1} particle system(s).", go.GetComponentsInChildren<Light>(true).Length, go.GetComponentsInChildren<ParticleSystem>(true).Length));
             }
         }
         private static void ActivateUpTo(Transform t, Transform root)
@@ -244,8 +244,8 @@ namespace FulingHeckler
             _loggedFulingGear = true;
             // The same item can appear in several lists, so the names are de-duplicated after
             // formatting.
-            var all = AllOwnItems(prefab).Select(i => ((UnityEngine.Object)i).name + " (" + ItemType(i) + ")").Distinct().ToArray();
-            Plugin.Log.LogInfo((object)(prefab.name + " can carry: " + ((all.Length != 0) ? string.Join(", ", all) : "nothing found") + ". Any of these names work in the Helmets and Torch Item settings."));
+            var all = AllOwnItems(prefab).Select(i => i.name + " (" + ItemType(i) + ")").Distinct().ToArray();
+            Plugin.Log.LogInfo(prefab.name + " can carry: " + ((all.Length != 0) ? string.Join(", ", all) : "nothing found") + ". Any of these names work in the Helmets and Torch Item settings.");
         }
 
         private static System.Collections.Generic.IEnumerable<GameObject> AllOwnItems(GameObject prefab)

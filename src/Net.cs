@@ -75,7 +75,7 @@ internal class Net : MonoBehaviour
             // The visit message is registered by Visits but is unhooked here too, so one reload
             // clears all three names.
             foreach (var name in new[] { RpcHello, RpcLook, "FulingHeckler_Visit" })
-                dict.Remove((object)name.GetStableHashCode());
+                dict.Remove(name.GetStableHashCode());
         }
         catch (Exception e)
         {

@@ -91,7 +91,7 @@ namespace FulingHeckler
                 // these words.
                 var keys = new[] { "odin", "smoke", "poof", "puff", "spawn", "despawn", "teleport", "ghost", "vanish" };
                 var names = prefabs
-                    .Where(p => (UnityEngine.Object)p != null)
+                    .Where(p => p != null)
                     .Select(p => p.name)
                     .Where(n => (n.StartsWith("vfx", StringComparison.OrdinalIgnoreCase) || n.StartsWith("fx", StringComparison.OrdinalIgnoreCase))
                                 && keys.Any(k => n.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0))

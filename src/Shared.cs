@@ -152,7 +152,7 @@ namespace FulingHeckler
             get
             {
                 if (!_registered || !Plugin.Enabled.Value || ZNet.instance == null
-                    || (object)ZRoutedRpc.instance == null)
+                    || ZRoutedRpc.instance == null)
                     return false;
                 if (IsServer)
                     return Plugin.ShareLook.Value
