@@ -222,7 +222,7 @@ namespace FulingHeckler
                 }
 
                 case "status":
-                    t.AddString("Fuling Heckler 1.0.0: " +
+                    t.AddString($"Fuling Heckler {Plugin.Version}: " +
                                 $"{(Plugin.Enabled.Value ? "on" : "off")}, " +
                                 $"{Plugin.Quips.Count} quips ({Plugin.Language}), " +
                                 $"{Plugin.Loot.Entries.Count} loot entries, " +

@@ -993,8 +993,7 @@ namespace FulingHeckler
             Player p = Player.m_localPlayer;
             if (p == null || p.IsDead()) return;
             float d = DistanceToPlayer(p);
-            // Witness codes 1, 2 and 3 are the kinds ReceivePoke understands: spotted, watched and
-            // close.
+            // The poke kinds are the ones ReceivePoke understands; 0 means nobody noticed.
             int witness = 0;
 
             switch (_show.Scene)
@@ -1003,7 +1002,7 @@ namespace FulingHeckler
                 {
                     bool seen = d <= _notice && IsLookedAt(Head, 12f, _notice + 10f) && HasLineOfSight(Head);
                     _seenFor = seen ? _seenFor + Time.deltaTime : 0f;
-                    if (_seenFor > 0.5f || d < 7f) witness = 1; // spotted
+                    if (_seenFor > 0.5f || d < 7f) witness = VisitCaster.PokeSpotted;
                     break;
                 }
                 case SceneKind.RedLight:
@@ -1013,11 +1012,11 @@ namespace FulingHeckler
                     // is shorter.
                     bool facing = d <= Mathf.Max(_notice, 25f) && IsFacedByPlayer(p, transform.position, _watchAngle) && HasLineOfSight(Head);
                     _seenFor = facing ? _seenFor + Time.deltaTime : 0f;
-                    if (_seenFor > 0.3f) witness = 2; // watched
+                    if (_seenFor > 0.3f) witness = VisitCaster.PokeWatching;
                     break;
                 }
                 default:
-                    if (_catch > 0f && d < _catch) witness = 3; // close
+                    if (_catch > 0f && d < _catch) witness = VisitCaster.PokeClose;
                     break;
             }
 
@@ -1776,9 +1775,9 @@ namespace FulingHeckler
             if (a == null || a._net == null || a._net.VisitId != visit) return;
             switch (kind)
             {
-                case 1: a._pokeSpotted = Time.time; break; // spotted
-                case 2: a._pokeWatched = Time.time; break; // watched
-                case 3: a._pokeClose = Time.time; break;   // close
+                case VisitCaster.PokeSpotted: a._pokeSpotted = Time.time; break;
+                case VisitCaster.PokeWatching: a._pokeWatched = Time.time; break;
+                case VisitCaster.PokeClose: a._pokeClose = Time.time; break;
             }
         }
         private float _pokeSpotted = -99f, _pokeWatched = -99f, _pokeClose = -99f;
@@ -2021,7 +2020,7 @@ namespace FulingHeckler
 
         /// <summary>Take one step towards the goal (or along the direction), following the
         /// game's path where there is one and sidestepping what's in the way.</summary>
-        private void MoveToward(Vector3 dir, float step, float animSpeed = 6f, Vector3? goal = null)
+        private void MoveToward(Vector3 dir, float step, float animSpeed = RunSpeed, Vector3? goal = null)
         {
             // A zero or negative step, or being frozen, leaves him exactly where he is and doesn't
             // touch the animation speed.
@@ -2074,15 +2073,15 @@ namespace FulingHeckler
             // Two forward casts, at chest height (0.9) and knee height (0.35), each reach step +
             // 0.4 so the body's width counts too. Anything lower than 0.35 m, such as a step or a
             // root, doesn't block; the downward cast below then lands him on top of it.
-            if (Physics.Raycast(pos + Vector3.up * 0.9f, dir, step + 0.4f, GroundMask)) return false;
-            if (Physics.Raycast(pos + Vector3.up * 0.35f, dir, step + 0.4f, GroundMask)) return false;
+            if (Physics.Raycast(pos + Vector3.up * ChestHeight, dir, step + BodyRadius, GroundMask)) return false;
+            if (Physics.Raycast(pos + Vector3.up * KneeHeight, dir, step + BodyRadius, GroundMask)) return false;
 
             Vector3 goal = pos + dir * step;
             RaycastHit hit;
             // This cast starts 0.3 m above the new spot and reaches 8.3 m, so it finds ground from
             // 0.3 m up to 8 m down. With nothing there he keeps his current height rather than
             // dropping.
-            if (Physics.Raycast(goal + Vector3.up * 0.3f, Vector3.down, out hit, 8.3f, GroundMask))
+            if (Physics.Raycast(goal + Vector3.up * StepUp, Vector3.down, out hit, 8.3f, GroundMask))
             {
                 next = hit.point;
                 return true;
@@ -2110,7 +2109,7 @@ namespace FulingHeckler
             Vector3 pos = transform.position;
             // He replans when more than 0.5 s has passed or the goal has moved over 3 m on the
             // flat. A player walking about therefore costs at most two path queries a second.
-            if (Time.time - _pathAt > 0.5f || Flat(goal - _pathGoal).magnitude > 3f)
+            if (Time.time - _pathAt > RepathSeconds || Flat(goal - _pathGoal).magnitude > 3f)
             {
                 _pathAt = Time.time;
                 _pathGoal = goal;

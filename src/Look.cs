@@ -44,7 +44,7 @@ namespace FulingHeckler
             // Without a server look, the player's own saved fits are used as they are.
             if (Server == null) return Plugin.SavedFits();
             // The entries the server sent win over the built-in defaults below.
-            var wire = FitBook.Parse("default: 0.082, 0.065, 0.014, -2.596, 180, 0.97 | HelmetFishingHat: 0.039, 0.065, 0.014, -2.596, 180, 1.192 | HelmetIron: 0, 0, 0, 0, 180, 2.323 | HelmetLeather: 0.061, 0.065, -0.017, -33.75, 180, 1.444 | HelmetMidsummerCrown: 0.048, 0.056, -0.012, -28.558, 0, 0.838 | HelmetPointyHat: 0.074, 0.039, 0, -53.221, 180, 1 | HelmetYule: 0.104, 0.073, 0, 0, 180, 1");
+            var wire = FitBook.Parse(Plugin.BuiltInFitsText);
             // Entries from the server replace defaults of the same key; defaults the server didn't
             // send are kept.
             foreach (var entry in FitBook.Parse(Server.Fits).Fits) wire.Fits[entry.Key] = entry.Value;

@@ -74,7 +74,7 @@ internal class Net : MonoBehaviour
             if (dict == null) return;
             // The visit message is registered by Visits but is unhooked here too, so one reload
             // clears all three names.
-            foreach (var name in new[] { RpcHello, RpcLook, "FulingHeckler_Visit" })
+            foreach (var name in new[] { RpcHello, RpcLook, Visits.RpcVisit })
                 dict.Remove(name.GetStableHashCode());
         }
         catch (Exception e)
@@ -177,7 +177,7 @@ internal class Net : MonoBehaviour
             {
                 var pkg = new ZPackage();
                 pkg.Write(Protocol);
-                pkg.Write("1.0.0");
+                pkg.Write(Plugin.Version);
                 // The hello is sent to everybody, but OnHello acts only where IsServer holds, so
                 // only the server answers.
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcHello, pkg);
@@ -210,7 +210,7 @@ internal class Net : MonoBehaviour
             // A peer on another protocol still gets a reply but never joins the broadcast set. The
             // reply tells it which protocol the server uses.
             if (proto == Protocol) _modPeers.Add(sender);
-            Plugin.Log.LogInfo($"Server sync: a player with Fuling Heckler {ver} joined{(ver != "1.0.0" ? " (server has 1.0.0)" : "")}.");
+            Plugin.Log.LogInfo($"Server sync: a player with Fuling Heckler {ver} joined{(ver != Plugin.Version ? $" (server has {Plugin.Version})" : "")}.");
             SendLook(sender);
         }
         catch (Exception e)
@@ -223,7 +223,7 @@ internal class Net : MonoBehaviour
     {
         var pkg = new ZPackage();
         pkg.Write(Protocol);
-        pkg.Write("1.0.0");
+        pkg.Write(Plugin.Version);
         bool share = Plugin.ShareLook.Value;
         pkg.Write(share);
         // The look follows only when sharing is on. The reader takes the bool first and reads a
@@ -271,12 +271,12 @@ internal class Net : MonoBehaviour
             if (proto != Protocol)
             {
                 // Know the server has the mod but understand none of it: stay own-look, and say so, once, plainly.
-                if (firstTime) Warn($"The server has Fuling Heckler {ver} and you have 1.0.0. Update to match to get the server's goblin; until then you get your own.",
-                    Translations.T("fulingheckler_update", ver, "1.0.0"));
+                if (firstTime) Warn($"The server has Fuling Heckler {ver} and you have {Plugin.Version}. Update to match to get the server's goblin; until then you get your own.",
+                    Translations.T("fulingheckler_update", ver, Plugin.Version));
                 return;
             }
-            if (firstTime && ver != "1.0.0")
-                Plugin.Log.LogInfo($"Server sync: server has {ver}, you have 1.0.0. Compatible, but updating is a good idea.");
+            if (firstTime && ver != Plugin.Version)
+                Plugin.Log.LogInfo($"Server sync: server has {ver}, you have {Plugin.Version}. Compatible, but updating is a good idea.");
             ServerCompatible = true;
 
             bool share = pkg.ReadBool();
