@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace FulingHeckler
 {
-    // The config's fitting book, `FitWithStrings` — `<helmet-or-'default'>: <size> [, <incline°>] [@<x>,<y>,<z>]`
-    // entries joined by `|` (see Fit.cs for the grammar and fitting.md for the guide). Keys match the helmet
+    // The config's fitting book: `<helmet-or-'default'>: up, forward, side, tilt, turn, size` entries joined
+    // by `|` (see Fit.cs for the six numbers). Keys match the helmet
     // name case-insensitively; unknown or unparsable entries are skipped rather than thrown at the player; a
     // book with no fit for the helmet being played — and no 'default' — is identity.
     public class FitBook

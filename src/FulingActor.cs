@@ -38,7 +38,7 @@ namespace FulingHeckler
 
         private static readonly System.Random Rng = new System.Random();
 
-        /// <summary>What he says when you get close, if there's no quips.json to say otherwise.</summary>
+        /// <summary>What he says when you get close, if the quips file has no flee lines.</summary>
         private static readonly string[] BuiltInFleeLines =
         {
             "Gotta go!",
@@ -820,7 +820,7 @@ namespace FulingHeckler
                 string helmet = state.ReadString();
                 List<string> outfit = NameList.Parse(state.ReadString());
                 bool torch = state.ReadBool();
-                float notice = Pack.F(state);  float angle = Pack.F(state);  float hand = Pack.F(state);
+                float notice = Pack.F(state);  float angle = Pack.F(state);  float catchDistance = Pack.F(state);
                 long director = state.ReadLong();
                 string pose = state.ReadString();
                 bool dead = state.ReadBool();
@@ -878,7 +878,7 @@ namespace FulingHeckler
                 // The sender's own settings travel with the show.
                 a._notice = notice;
                 a._watchAngle = angle;
-                a._catch = hand;
+                a._catch = catchDistance;
                 a._isEcho = echo;
 
                 Puppets[key] = a;
@@ -1995,27 +1995,27 @@ namespace FulingHeckler
         {
             Vector3 origin = player.transform.position;
 
-            Vector3? reachableButWrongLevel = null;
+            Vector3? dryTerrain = null;
             Vector3? anyDry = null;
 
-            foreach (Vector3 look in candidates)
+            foreach (Vector3 candidate in candidates)
             {
                 Vector3 ground;
                 bool terrain;
-                if (!TryGround(look, origin.y, out ground, out terrain)) continue; // no ground there
+                if (!TryGround(candidate, origin.y, out ground, out terrain)) continue; // no ground there
                 if (IsUnderwater(ground)) continue;
 
                 // The first reachable candidate wins at once, so the order the candidates come in
                 // is the order of preference.
                 if (Reachable(ground, origin)) { spot = ground; return true; }
 
-                if (terrain && reachableButWrongLevel == null) reachableButWrongLevel = ground;
+                if (terrain && dryTerrain == null) dryTerrain = ground;
                 if (anyDry == null) anyDry = ground;
             }
 
             // Vector3.zero is only handed back together with false.
-            spot = reachableButWrongLevel ?? anyDry ?? Vector3.zero;
-            return reachableButWrongLevel != null || anyDry != null;
+            spot = dryTerrain ?? anyDry ?? Vector3.zero;
+            return dryTerrain != null || anyDry != null;
         }
 
         /// <summary>Take one step towards the goal (or along the direction), following the

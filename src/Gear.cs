@@ -27,15 +27,15 @@ namespace FulingHeckler
         {
             var item = prefab.GetComponent<VisEquipment>();
             if (item == null) return null;
-            Transform val = default;
+            Transform slot = default;
             // A missing field or a field of the wrong type throws inside Traverse. It is swallowed
             // here and treated as no slot.
-            try { val = Traverse.Create(item).Field(slotField).GetValue<Transform>(); } catch { }
-            if (val == null) return null;
+            try { slot = Traverse.Create(item).Field(slotField).GetValue<Transform>(); } catch { }
+            if (slot == null) return null;
             var path = new List<string>();
             // Walks up to sourceVisual. If the slot is not under it, the path runs to the scene
             // root and Find is expected to miss.
-            for (Transform t = val; t != null && t != sourceVisual; t = t.parent) path.Add(t.name);
+            for (Transform t = slot; t != null && t != sourceVisual; t = t.parent) path.Add(t.name);
             // An empty path means the slot is the source visual itself, which maps to the copy's
             // root.
             if (path.Count == 0) return copyVisual;

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace FulingHeckler
 {
-    // The config's `PrefabLootWithStrings` value: `Prefab | weight | amount | tier` lines joined by newlines
+    // The loot file, FulingHeckler.loot.txt: `Prefab | weight | amount | tier` lines joined by newlines
     // (see `DefaultLoot.txt`). `amount` is `N` or `min-max`; `weight` is a positive number (relative odds);
     // `tier` is junk, meh, nice or treasure. Bad lines are skipped and reported, never thrown. Default tier junk.
     public class LootEntry

@@ -166,7 +166,7 @@ namespace FulingHeckler
             }
         }
 
-        /// The auditor's own goblin comes back to them marked as a test.
+        /// The tester's own goblin comes back to them marked as a test.
         public static bool EchoWanted
         {
             get { return Plugin.EchoTest != null && Plugin.EchoTest.Value && !IsServer && Net.ServerCompatible; }
@@ -363,14 +363,14 @@ namespace FulingHeckler
                     // running a rigged goblin can't set off anything else, or
                     // anywhere.
                     var player = Player.m_localPlayer;
-                    var people = string.Join(",", NameList.Parse(effects)
+                    var visuals = string.Join(",", NameList.Parse(effects)
                         .Where(n => n.StartsWith("vfx", StringComparison.OrdinalIgnoreCase)
                                  || n.StartsWith("fx", StringComparison.OrdinalIgnoreCase)).ToArray());
                     // The 150-unit limit is measured from where the poof would appear, after the
                     // offset, not from where the sender said.
-                    if (player != null && people.Length > 0
+                    if (player != null && visuals.Length > 0
                         && (at + offset - player.transform.position).magnitude < 150f)
-                        Poof.At(at + offset, people);
+                        Poof.At(at + offset, visuals);
                     return;
                 }
 
